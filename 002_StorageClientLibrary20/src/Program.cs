@@ -1,4 +1,6 @@
 using System;
+using System.Configuration;
+using System.Linq;
 using Microsoft.WindowsAzure.Storage;
 using Microsoft.WindowsAzure.Storage.Auth;
 using Microsoft.WindowsAzure.Storage.Table;
@@ -11,17 +13,16 @@ namespace StorageClientLibrary20
     /// </summary>
     class Program
     {
-        static string accountName = "<your storage account name>";
-        // Your Base64 encoded storage account key
-        static string accountKey = "<Base64 encoded storage account key>";
+        // The storage account's connection string, from App.config
+        static string connectionString = ConfigurationManager.AppSettings["StorageConnectionString"];
         static string tableName = "Customer";
         static CloudStorageAccount storageAccount;
         static CloudTableClient cloudTableClient;
 
         static void Main(string[] args)
         {
-            // The true argument makes the client use HTTPS endpoints for the account.
-            storageAccount = new CloudStorageAccount(new StorageCredentials(accountName,accountKey),true);
+            // The connection string names the account and its endpoints.
+            storageAccount = CloudStorageAccount.Parse(connectionString);
             cloudTableClient = storageAccount.CreateCloudTableClient();
 
             CreateTable();
@@ -236,7 +237,7 @@ namespace StorageClientLibrary20
         static void FetchEntities()
         {
             InsertEntityBatchOperation(); // let's insert a few entities to work with
-            var storageAccount = new CloudStorageAccount(new StorageCredentials(accountName,accountKey),true);
+            var storageAccount = CloudStorageAccount.Parse(connectionString);
             var customerTableClient = storageAccount.CreateCloudTableClient();
             var customerTable = customerTableClient.GetTableReference(tableName);
 
@@ -245,8 +246,8 @@ namespace StorageClientLibrary20
             TableQuery<CustomerEntity> partitionScanQuery = new TableQuery<CustomerEntity>()
                 .Where(TableQuery.GenerateFilterCondition("LastName", QueryComparisons.Equal, "Smith"));
 
-            // The query is lazy, so the request is sent only when the results are enumerated.
-            var entities = customerTable.ExecuteQuery(partitionScanQuery);
+            // The query is lazy; ToList sends the request and gathers every matching Smith row.
+            var entities = customerTable.ExecuteQuery(partitionScanQuery).ToList();
         }
     }
 }
