@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using Microsoft.WindowsAzure.StorageClient;
 using Microsoft.WindowsAzure;
 using System.Data.Services.Client;
@@ -8,8 +9,8 @@ namespace StorageClientLibrary17
 {
     class Program
     {
-        static string accountName = "<your storage account name>";
-        static string accountKey = "<Base64 encoded storage account key>";
+        // The storage account's connection string, from App.config
+        static string connectionString = ConfigurationManager.AppSettings["StorageConnectionString"];
 
         private static CloudStorageAccount storageAccount;
         private static CloudTableClient cloudTableClient;
@@ -17,10 +18,8 @@ namespace StorageClientLibrary17
 
         static void Main(string[] args)
         {
-            // The true argument selects HTTPS endpoints for the account.
-            storageAccount =
-                            new CloudStorageAccount(
-                                new StorageCredentialsAccountAndKey(accountName, accountKey), true);
+            // The connection string names the account and its endpoints.
+            storageAccount = CloudStorageAccount.Parse(connectionString);
             cloudTableClient = storageAccount.CreateCloudTableClient();
             // The table must exist before FetchEntities inserts into it.
             CreateTable();
@@ -203,7 +202,7 @@ namespace StorageClientLibrary17
             var partitionKey = customer.PartitionKey;
             var rowKey = customer.RowKey;
 
-            CloudStorageAccount storageAccount = new CloudStorageAccount(new StorageCredentialsAccountAndKey(accountName, accountKey), true);
+            CloudStorageAccount storageAccount = CloudStorageAccount.Parse(connectionString);
             CloudTableClient cloudTableClient = storageAccount.CreateCloudTableClient();
             TableServiceContext context = cloudTableClient.GetDataServiceContext();
             // FirstOrDefault returns null when no entity has this key pair.
@@ -217,7 +216,7 @@ namespace StorageClientLibrary17
             // The batch insert runs first so the surname query has rows to return.
             InsertEntityBatchOperation();
 
-            CloudStorageAccount storageAccount = new CloudStorageAccount(new StorageCredentialsAccountAndKey(accountName, accountKey), true);
+            CloudStorageAccount storageAccount = CloudStorageAccount.Parse(connectionString);
             CloudTableClient cloudTableClient = storageAccount.CreateCloudTableClient();
 
             TableServiceContext context = cloudTableClient.GetDataServiceContext();
