@@ -35,6 +35,7 @@ namespace Tests
         {
             process.Kill();
             process.WaitForExit();
+            File.Delete(LogPath);
         }
     }
 
