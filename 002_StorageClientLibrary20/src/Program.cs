@@ -231,7 +231,7 @@ namespace StorageClientLibrary20
             TableResult retrievedResult = customerTable.Execute(retrieveOperation);
 
             // The result is null when no record matches the keys.
-            var retriedCustomer = retrievedResult.Result as CustomerEntity;
+            var retrievedCustomer = retrievedResult.Result as CustomerEntity;
         }
 
         static void FetchEntities()
