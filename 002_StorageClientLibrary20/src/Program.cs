@@ -2,7 +2,6 @@ using System;
 using System.Configuration;
 using System.Linq;
 using Microsoft.WindowsAzure.Storage;
-using Microsoft.WindowsAzure.Storage.Auth;
 using Microsoft.WindowsAzure.Storage.Table;
 
 namespace StorageClientLibrary20
