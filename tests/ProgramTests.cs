@@ -100,6 +100,27 @@ namespace Tests
             type.GetField("cloudTableClient", flags).SetValue(null, account.GetType().GetMethod("CreateCloudTableClient").Invoke(account, null));
             Action<string> call = name => type.GetMethod(name, flags).Invoke(null, null);
 
+            // Mono now and then aborts a request after Azurite has taken it, as a 204 reply closes the connection; the
+            // client then sends it again, and a resent insert or delete fails. Only such a run is run once more.
+            var retried = false;
+            EventHandler<RequestEventArgs> onRetrying = (sender, e) => retried = true;
+            OperationContext.GlobalRetrying += onRetrying;
+            try
+            {
+                RunOtherOperations(call);
+            }
+            catch (TargetInvocationException) when (retried)
+            {
+                RunOtherOperations(call);
+            }
+            finally
+            {
+                OperationContext.GlobalRetrying -= onRetrying;
+            }
+        }
+
+        private void RunOtherOperations(Action<string> call)
+        {
             call("CreateTable");
             try
             {
